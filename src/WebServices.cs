@@ -678,15 +678,15 @@ namespace JalraDex
                         if (s.StartsWith("Success"))
                         {
                             // MaxValue is the fallback for an unparsable time: TryParse resets it
-                            // to default on failure, and a default time is older than any local
-                            // file, so a bad reply would skip the download. Any reply not starting
-                            // with "Success" always downloads.
+                            // to default on failure, so it is set again, and a bad reply downloads.
+                            // Any reply not starting with "Success" always downloads.
                             DateTimeOffset remote_file_time = DateTimeOffset.MaxValue;
                             // The timestamp follows a "Success-" prefix. The prefix is removed
                             // before parsing with the invariant culture.
                             s = s.Replace("Success-", "");
-                            DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture,
-                                                          DateTimeStyles.None, out remote_file_time);
+                            if (!DateTimeOffset.TryParse(s, CultureInfo.InvariantCulture,
+                                                          DateTimeStyles.None, out remote_file_time))
+                                remote_file_time = DateTimeOffset.MaxValue;
                             if (remote_file_time < fileManager.GetLastWriteTime(local))
                             {
                                 onCompleted("Success");
