@@ -154,9 +154,6 @@ namespace JalraDex
                 return;
             }
 
-            string HOST = string.Format("{0}", url.Host);
-            string pinging_address = HOST;
-
             SmartRequest.PING(timeout, "pingme.html", (r) =>
             {
                 // The cached online flag is refreshed on every ping result. The last error is kept
@@ -228,8 +225,7 @@ namespace JalraDex
             }
             else
             {
-                var result = "Success";
-                onCompleted(result);
+                onCompleted("Success");
             }
         }
 
