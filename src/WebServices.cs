@@ -694,7 +694,7 @@ namespace JalraDex
             }
             else
             {
-                SmartRequest.FILE_GET(fileManager, "blobs_App", getparams, onCompleted, string.Format("{0}_public.bin", user_name));
+                SmartRequest.FILE_GET(fileManager, "blobs_App", getparams, onCompleted, string.Format(local_publicDataBlob_format, user_name));
             }
         }
 
